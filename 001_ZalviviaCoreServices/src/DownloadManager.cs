@@ -210,7 +210,7 @@ public class DownloadManager : IDisposable
         // Read before Status is overwritten, because a completed file on disk must not be treated
         // as leftovers.
         var wasCompleted = item.Status == DownloadStatus.Completed;
-        item.Status = DownloadStatus.Canceled;
+        item.Status = DownloadStatus.Cancelled;
         Logger.Info("Download", $"İptal edildi: \"{item.FileName}\" (aktifti: {wasActive}, tamamlanmıştı: {wasCompleted})");
 
         // Not active and not completed — remove leftover files ourselves.

@@ -366,7 +366,7 @@ public class YoutubeDownloadService
             {
                 // A cancel during the repair marks the item Canceled before any folder or file has
                 // been created.
-                _item.Status = DownloadStatus.Canceled;
+                _item.Status = DownloadStatus.Cancelled;
                 _item.ErrorMessage = null;
                 _item.InfoMessage = null;
                 _onProgress(_item);
@@ -521,7 +521,7 @@ public class YoutubeDownloadService
             // cleanup tries to delete them.
             TryKill();
             try { _process?.WaitForExit(3000); } catch { }
-            _item.Status = DownloadStatus.Canceled;
+            _item.Status = DownloadStatus.Cancelled;
             // yt-dlp, durdurma anında yarım kalan parça/ara dosyaları silmeden çıkabiliyor —
             // "İptal" sonrası geride bunlar kalmasın diye izlenen hedef yollarındaki artıklar temizlenir.
             CleanupPartialFiles();

@@ -21,7 +21,6 @@ using System.Windows.Threading;
 using Zalvivia.Core.Models;
 using Zalvivia.Core.Services;
 using Zalvivia.App.Services;
-using Zalvivia.App.ViewModels;
 
 
 namespace Zalvivia.App.Views;
