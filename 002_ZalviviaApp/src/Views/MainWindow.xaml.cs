@@ -313,7 +313,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Returns at once when no action is chosen. Only Downloading, Merging and Paused items in
-    /// either manager hold the action back; Pending items do not. The action is copied and the
+    /// either manager hold the action back; Queued items do not. The action is copied and the
     /// field and combo box are reset before the countdown opens. Setting SelectedIndex to 0 runs
     /// OnPostActionChanged, which also yields None.
     /// </summary>
@@ -759,6 +759,13 @@ public partial class MainWindow : Window
             grid.SelectedItem = row.Item;
     }
 
+    private static T? FindAncestor<T>(DependencyObject? node) where T : DependencyObject
+    {
+        while (node != null && node is not T)
+            node = System.Windows.Media.VisualTreeHelper.GetParent(node);
+        return node as T;
+    }
+
     private void OnCopyUrl(object sender, RoutedEventArgs e)
     {
         // Copies only the first selected item's URL; an empty selection does nothing.
@@ -879,12 +886,12 @@ public partial class MainWindow : Window
     private string _youtubeStatusFilter = "All";
 
     /// <summary>
-    /// Active covers Pending, Downloading, Merging, Paused and Verifying. Error also covers
+    /// Active covers Queued, Downloading, Merging, Paused and Verifying. Error also covers
     /// Cancelled. All, and any unknown tag, matches every status.
     /// </summary>
     private static bool MatchesStatusFilter(DownloadStatus status, string filter) => filter switch
     {
-        "Active" => status == DownloadStatus.Pending || status == DownloadStatus.Downloading ||
+        "Active" => status == DownloadStatus.Queued || status == DownloadStatus.Downloading ||
                     status == DownloadStatus.Merging || status == DownloadStatus.Paused ||
                     status == DownloadStatus.Verifying,
         "Completed" => status == DownloadStatus.Completed,
@@ -960,10 +967,10 @@ public partial class MainWindow : Window
 
             int activeCount = fileItems.Count(i => i.Status == DownloadStatus.Downloading || i.Status == DownloadStatus.Merging)
                               + ytItems.Count(i => i.Status == DownloadStatus.Downloading || i.Status == DownloadStatus.Merging);
-            // Active means Downloading or Merging, and the queue holds Pending or Paused items,
+            // Active means Downloading or Merging, and the queue holds Queued or Paused items,
             // both summed across file and video items.
-            int queuedCount = fileItems.Count(i => i.Status == DownloadStatus.Pending || i.Status == DownloadStatus.Paused)
-                              + ytItems.Count(i => i.Status == DownloadStatus.Pending || i.Status == DownloadStatus.Paused);
+            int queuedCount = fileItems.Count(i => i.Status == DownloadStatus.Queued || i.Status == DownloadStatus.Paused)
+                              + ytItems.Count(i => i.Status == DownloadStatus.Queued || i.Status == DownloadStatus.Paused);
             StatusQueueText.Text = $"{activeCount} etkin · {queuedCount} sırada";
 
             // The post-increment makes the first call recompute the disk text; after that it is
@@ -1198,15 +1205,15 @@ public partial class MainWindow : Window
         // task is discarded and not awaited.
         Uri.TryCreate(request.Url, UriKind.Absolute, out var uri);
         var intent = new BrowserDownloadIntent(
-            intentId: Guid.NewGuid(),
-            timestampUtc: DateTimeOffset.UtcNow,
-            targetProcessId: null,
-            urlHost: uri?.Host,
-            fileName: request.FileName,
-            fileNameKnown: true,
-            browserDownload: request.BrowserDownload ?? false,
-            approximateSize: null,
-            source: "localhost-http-extension");
+            CorrelationId: Guid.NewGuid(),
+            ObservedAtUtc: DateTimeOffset.UtcNow,
+            BrowserProcessId: request.BrowserProcessId,
+            Host: uri?.Host,
+            FileName: request.FileName,
+            ExtensionAccepted: true,
+            UserInitiated: request.BrowserDownload ?? false,
+            BrowserProcessStartTimeUtcTicks: request.BrowserProcessStartTimeUtcTicks,
+            ProcessIdentitySource: request.ProcessIdentitySource ?? "localhost-http-extension");
         _ = _userModeNetworkCorrelation.ObserveIntentAsync(intent);
     }
 

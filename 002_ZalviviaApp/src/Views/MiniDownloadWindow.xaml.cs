@@ -302,10 +302,10 @@ public partial class MiniDownloadWindow : System.Windows.Window
         PauseResumeButton.Content = item.Status == DownloadStatus.Paused ? "Devam Et" : "Duraklat";
         PauseResumeButton.Visibility = completed ? Visibility.Collapsed : Visibility.Visible;
         CancelButton.Visibility = completed ? Visibility.Collapsed : Visibility.Visible;
-        // Queued and Failed enable the button because OnPauseResume resumes them; Completed and
+        // Queued and Error enable the button because OnPauseResume resumes them; Completed and
         // Cancelled leave it disabled.
         PauseResumeButton.IsEnabled = item.Status is DownloadStatus.Downloading or DownloadStatus.Paused
-            or DownloadStatus.Queued or DownloadStatus.Connecting or DownloadStatus.Failed;
+            or DownloadStatus.Queued or DownloadStatus.Connecting or DownloadStatus.Error;
         // The file must exist on disk, so a completed item whose file was moved or deleted
         // disables the button.
         OpenFolderButton.IsEnabled = item.Status == DownloadStatus.Completed && File.Exists(item.FullPath);
@@ -503,7 +503,7 @@ public partial class MiniDownloadWindow : System.Windows.Window
     }
 
     /// <summary>
-    /// Acts on regular items only; in YouTube mode the button is hidden. Paused, Queued and Failed
+    /// Acts on regular items only; in YouTube mode the button is hidden. Paused, Queued and Error
     /// items are resumed, while any other status, such as Downloading or Connecting, is paused.
     /// </summary>
     private void OnPauseResume(object sender, System.Windows.RoutedEventArgs e)
@@ -514,7 +514,7 @@ public partial class MiniDownloadWindow : System.Windows.Window
         {
             _manager.Resume(_selectedItem);
         }
-        else if (_selectedItem.Status is DownloadStatus.Queued or DownloadStatus.Failed)
+        else if (_selectedItem.Status is DownloadStatus.Queued or DownloadStatus.Error)
         {
             // Queued or failed items are started again rather than paused.
             _manager.Resume(_selectedItem);
