@@ -81,6 +81,47 @@ public class UpdateEngineTests
         Assert.False(await IncrementalUpdater.RecoverAsync(root, Path.Combine(work, "tx")));
     }
 
+    private static async Task<(int Exit, string Root, JsonElement Result)> RunUpdater(Func<string, string> payload)
+    {
+        var (root, manifest) = Release();
+        using var server = new LocalServer(c => LocalServer.ServeAsync(c, Bytes(payload(c.Request.Url!.AbsolutePath[1..])), ranges: false));
+        manifest.PayloadBaseUrl = server.BaseUrl;
+        var work = TestEnvironment.NewFolder();
+        File.WriteAllText(Path.Combine(work, "manifest.json"), JsonSerializer.Serialize(manifest));
+
+        var exit = await Zalvivia.Updater.Program.Main(["--manifest", Path.Combine(work, "manifest.json"),
+            "--install-root", root, "--staging-root", Path.Combine(work, "staging"), "--transaction-root", Path.Combine(work, "tx"),
+            "--version", "2.1.0", "--log", Path.Combine(work, "log.txt"), "--result", Path.Combine(work, "result.json")]);
+        return (exit, root, JsonDocument.Parse(File.ReadAllText(Path.Combine(work, "result.json"))).RootElement);
+    }
+
+    [Fact]
+    public async Task UpdaterHelper_AppliesTheReleaseAndReportsSuccess()
+    {
+        var payloads = new Dictionary<string, string> { ["app.dll"] = "new app", ["lang/tr.json"] = "{}", ["Updater.exe"] = "new updater" };
+
+        var (exit, root, result) = await RunUpdater(path => payloads[path]);
+
+        Assert.Equal(0, exit);
+        Assert.True(result.GetProperty("Success").GetBoolean());
+        Assert.Equal("2.1.0", result.GetProperty("TargetVersion").GetString());
+        Assert.Equal("new app", File.ReadAllText(Path.Combine(root, "app.dll")));
+        Assert.Equal("new updater", File.ReadAllText(Path.Combine(root, "Updater.exe")));
+        Assert.False(File.Exists(Path.Combine(root, "old.txt")));
+    }
+
+    [Fact]
+    public async Task UpdaterHelper_ReportsABadPayloadAndLeavesTheInstallAlone()
+    {
+        var (exit, root, result) = await RunUpdater(_ => "tampered");
+
+        Assert.Equal(1, exit);
+        Assert.False(result.GetProperty("Success").GetBoolean());
+        Assert.Contains("Payload verification failed", result.GetProperty("Error").GetString());
+        Assert.Contains("fallback_reason=PayloadVerificationFailed", result.GetProperty("InstallerLog").GetString());
+        Assert.Equal("old app", File.ReadAllText(Path.Combine(root, "app.dll")));
+    }
+
     [Fact]
     public async Task FailedApply_RollsEveryChangeBack()
     {
