@@ -69,15 +69,16 @@ internal static class Program
         var manifest = JsonSerializer.Deserialize<UpdateManifest>(await File.ReadAllTextAsync(manifestPath), Json)
                        ?? throw new InvalidDataException("Empty manifest.");
         using var http = new HttpClient();
+        var authenticode = new AuthenticodeVerifier();
         var reason = FallbackReason.None;
         string? failure = null;
         try
         {
             var plan = await UpdatePlan.CreateAsync(manifest, installRoot);
             reason = FallbackReason.PayloadVerificationFailed;
-            await new IncrementalUpdater(http).DownloadAsync(manifest, plan, stagingRoot);
+            await new IncrementalUpdater(http, authenticode).DownloadAsync(manifest, plan, stagingRoot);
             reason = FallbackReason.ApplyFailed;
-            var applied = await IncrementalUpdater.ApplyAsync(plan, installRoot, stagingRoot, transactionRoot);
+            var applied = await IncrementalUpdater.ApplyAsync(plan, installRoot, stagingRoot, transactionRoot, authenticodeVerifier: authenticode);
             if (applied.Success)
             {
                 log($"Incremental update {manifest.AppVersion} applied: {plan.Items.Count(i => i.Action != PlanAction.None)} changes.");
