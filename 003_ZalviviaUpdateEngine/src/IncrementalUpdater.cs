@@ -208,14 +208,18 @@ public sealed class IncrementalUpdater
         }
         catch (Exception ex)
         {
+            // Once rolled back, the journal is deleted, so a later RecoverAsync on this folder
+            // does not undo it again and delete the restored files.
             await RollbackAsync(journal, installRoot, backup);
+            File.Delete(journalPath);
             return new ApplyResult(false, true, ex.Message);
         }
     }
 
     /// <summary>
     /// Returns false with no journal, a null document or a committed one; otherwise undoes the
-    /// entries and returns true. Malformed JSON throws JsonException.
+    /// entries, deletes the journal so it is not replayed, and returns true. Malformed JSON throws
+    /// JsonException.
     /// </summary>
     public static async Task<bool> RecoverAsync(string installRoot, string transactionRoot)
     {
@@ -224,6 +228,7 @@ public sealed class IncrementalUpdater
         var document = JsonSerializer.Deserialize<JournalDocument>(await File.ReadAllTextAsync(journalPath));
         if (document is null || document.Committed) return false;
         await RollbackAsync(document.Entries, installRoot, Path.Combine(transactionRoot, "backup"));
+        File.Delete(journalPath);
         return true;
     }
 

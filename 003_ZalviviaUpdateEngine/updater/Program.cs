@@ -96,6 +96,7 @@ internal static class Program
         if (!FallbackPolicy.UseFullInstaller(reason) || manifest.FullInstaller is not { } full)
             throw new IOException(failure);
 
+        Directory.CreateDirectory(stagingRoot);
         var setup = Path.Combine(stagingRoot, "ZalviviaSetup.exe");
         await using (var output = File.Create(setup))
         await using (var input = await http.GetStreamAsync(full.Url))

@@ -143,6 +143,21 @@ public class UpdateEngineTests
     }
 
     [Fact]
+    public async Task Recover_AfterAFailedApply_KeepsTheRestoredFiles()
+    {
+        var (root, manifest) = Release();
+        var work = TestEnvironment.NewFolder();
+        var plan = await UpdatePlan.CreateAsync(manifest, root);
+        await new IncrementalUpdater(new HttpClient(Serving(manifest, "new app", "{}", "new updater")))
+            .DownloadAsync(manifest, plan, Path.Combine(work, "staging"));
+        await IncrementalUpdater.ApplyAsync(plan, root, Path.Combine(work, "staging"), Path.Combine(work, "tx"), item => item.Action == PlanAction.Remove);
+
+        await IncrementalUpdater.RecoverAsync(root, Path.Combine(work, "tx"));
+
+        Assert.Equal("old app", File.ReadAllText(Path.Combine(root, "app.dll")));
+    }
+
+    [Fact]
     public async Task Recover_UndoesAnUncommittedJournal()
     {
         var root = TestEnvironment.NewFolder();

@@ -238,7 +238,7 @@ public static class UpdateService
                 // Written as UTF-8 without a byte-order mark.
                 await File.WriteAllTextAsync(incrementalManifest, manifestContent, new UTF8Encoding(false), token);
 
-                File.Copy(updaterSource, updaterCopy, true);
+                CopyUpdater(updaterSource, updaterCopy);
                 // The old log and result are cleared before launch, so a result read on the next
                 // start belongs to this run.
                 TryDelete(updaterLog);
@@ -393,7 +393,7 @@ public static class UpdateService
             TryDelete(UpdaterResultPath);
             // The updater is copied again here, because the fallback path starts when the
             // incremental branch failed before its own copy.
-            File.Copy(updaterSource, updaterCopy, true);
+            CopyUpdater(updaterSource, updaterCopy);
 
             var currentExe = Process.GetCurrentProcess().MainModule?.FileName
                              ?? Path.Combine(AppContext.BaseDirectory, "Zalvivia.exe");
@@ -470,6 +470,17 @@ public static class UpdateService
         {
             return false;
         }
+    }
+
+    /// <summary>
+    /// Copies the helper under its versioned name, with the files beside it that the
+    /// framework-dependent helper needs to start and to load the update engine.
+    /// </summary>
+    private static void CopyUpdater(string source, string copy)
+    {
+        File.Copy(source, copy, true);
+        foreach (var name in new[] { "Zalvivia.Updater.dll", "Zalvivia.Updater.runtimeconfig.json", "Zalvivia.Updater.deps.json", "Zalvivia.UpdateEngine.dll" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(UpdaterDirectory, name), true);
     }
 
     /// <summary>
