@@ -35,6 +35,8 @@ namespace Zalvivia.App.Views
         public AddYoutubeDownloadWindow(string url) : this()
         {
             UrlBox.Text = url;
+            // Callers of this form add only Url, so the whole-playlist choice is not offered.
+            PlaylistBox.Visibility = Visibility.Collapsed;
         }
 
         private void OnBrowseFolder(object sender, RoutedEventArgs e)
@@ -83,6 +85,8 @@ namespace Zalvivia.App.Views
             {
                 OkButton.IsEnabled = true;
             }
+            // The lookups return instead of throwing on cancel; a window closed meanwhile takes no result.
+            if (_cts.IsCancellationRequested) return;
 
             Url = url;
             DestinationFolder = string.IsNullOrWhiteSpace(FolderBox.Text) ? AppSettings.Current.ResolvedDefaultDownloadFolder : FolderBox.Text.Trim();
@@ -98,6 +102,12 @@ namespace Zalvivia.App.Views
         {
             _cts.Cancel();
             DialogResult = false;
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            _cts.Cancel();
+            base.OnClosed(e);
         }
     }
 }

@@ -226,8 +226,18 @@ public partial class MainWindow : Window
             System.Windows.Application.Current.Shutdown();
         });
         _notifications.SettingsRequested += () => Dispatcher.Invoke(OpenSettings);
-        Manager.DownloadCompleted += item => Dispatcher.Invoke(() => _miniDownloadWindow.ShowCompletedFor(item));
-        YoutubeManager.DownloadCompleted += item => Dispatcher.Invoke(() => _miniDownloadWindow.ShowCompletedFor(item));
+        // A finished download also gets the completion window or toast that ShowCompletionDialog picks.
+        Manager.DownloadCompleted += item => Dispatcher.Invoke(() =>
+        {
+            _miniDownloadWindow.ShowCompletedFor(item);
+            ShowCompletionUi(item.FileName, item.Url, item.FullPath);
+        });
+        // Both completion views accept a video whose output file was never named.
+        YoutubeManager.DownloadCompleted += item => Dispatcher.Invoke(() =>
+        {
+            _miniDownloadWindow.ShowCompletedFor(item);
+            ShowCompletionUi(item.Title, item.Url, item.FullPath!);
+        });
 
         // Hooks every newly added item: a status watcher, segment synchronization and the mini
         // window. NewItems is null for removals and resets, which return early. BeginInvoke shows
@@ -1096,9 +1106,9 @@ public partial class MainWindow : Window
         // this MainWindow-owned queue with whatever remains there.
         _capturedLinks.Clear();
         _capturedLinks.AddRange(dialog.RemainingUrls);
-        // Metadata is pruned for links no longer in the dialog's remaining list, so the metadata
-        // map cannot outgrow _capturedLinks.
-        foreach (var removed in _capturedLinkMeta.Keys.Where(u => !dialog.RemainingUrls.Contains(u)).ToList())
+        // Metadata is pruned for links neither remaining nor accepted; accepted file links take
+        // theirs below when they are added.
+        foreach (var removed in _capturedLinkMeta.Keys.Where(u => !dialog.RemainingUrls.Contains(u) && !dialog.AcceptedUrls.Contains(u)).ToList())
             _capturedLinkMeta.Remove(removed);
         UpdateCapturedLinksBadge();
 
