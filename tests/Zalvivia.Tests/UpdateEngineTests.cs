@@ -122,17 +122,23 @@ public class UpdateEngineTests
         Assert.Equal("old app", File.ReadAllText(Path.Combine(root, "app.dll")));
     }
 
-    [Fact]
-    public async Task FailedApply_RollsEveryChangeBack()
+    /// <summary>Downloads the release, then applies it with a failure injected before the removal.</summary>
+    private static async Task<(string Root, string Tx, ApplyResult Result)> FailedApply()
     {
         var (root, manifest) = Release();
         var work = TestEnvironment.NewFolder();
         var plan = await UpdatePlan.CreateAsync(manifest, root);
         await new IncrementalUpdater(new HttpClient(Serving(manifest, "new app", "{}", "new updater")))
             .DownloadAsync(manifest, plan, Path.Combine(work, "staging"));
-
         var result = await IncrementalUpdater.ApplyAsync(plan, root, Path.Combine(work, "staging"), Path.Combine(work, "tx"),
             item => item.Action == PlanAction.Remove);
+        return (root, Path.Combine(work, "tx"), result);
+    }
+
+    [Fact]
+    public async Task FailedApply_RollsEveryChangeBack()
+    {
+        var (root, _, result) = await FailedApply();
 
         Assert.False(result.Success);
         Assert.True(result.RolledBack);
@@ -145,14 +151,9 @@ public class UpdateEngineTests
     [Fact]
     public async Task Recover_AfterAFailedApply_KeepsTheRestoredFiles()
     {
-        var (root, manifest) = Release();
-        var work = TestEnvironment.NewFolder();
-        var plan = await UpdatePlan.CreateAsync(manifest, root);
-        await new IncrementalUpdater(new HttpClient(Serving(manifest, "new app", "{}", "new updater")))
-            .DownloadAsync(manifest, plan, Path.Combine(work, "staging"));
-        await IncrementalUpdater.ApplyAsync(plan, root, Path.Combine(work, "staging"), Path.Combine(work, "tx"), item => item.Action == PlanAction.Remove);
+        var (root, tx, _) = await FailedApply();
 
-        await IncrementalUpdater.RecoverAsync(root, Path.Combine(work, "tx"));
+        await IncrementalUpdater.RecoverAsync(root, tx);
 
         Assert.Equal("old app", File.ReadAllText(Path.Combine(root, "app.dll")));
     }
