@@ -1,8 +1,8 @@
 /*
  * Limits the combined speed of every caller with one token bucket: each read adds its byte count
- * to ThrottleAsync, which waits until the bucket has that many bytes. The bucket refills at
- * LimitBytesPerSecond and holds at most one second of it. A limit of 0 or less passes everything
- * through.
+ * to ThrottleAsync, which waits until the bucket has that many bytes, or is full for a read larger
+ * than the bucket. The bucket refills at LimitBytesPerSecond and holds at most one second of it.
+ * A limit of 0 or less passes everything through.
  */
 using System.Diagnostics;
 
@@ -44,7 +44,9 @@ public sealed class BandwidthThrottle
 
                 Refill(limit);
 
-                if (_availableBytes >= bytesJustRead)
+                // A read larger than the bucket passes once the bucket is full and leaves it in debt,
+                // so the reads after it wait that debt off.
+                if (_availableBytes >= Math.Min(bytesJustRead, limit))
                 {
                     _availableBytes -= bytesJustRead;
                     return;

@@ -92,9 +92,9 @@ public class DownloadManager : IDisposable
                 Logger.Info("Download", $"Zamanlanmış indirme vakti geldi, kuyruğa alınıyor: \"{item.FileName}\"");
                 item.Status = DownloadStatus.Queued;
             }
-            // One call starts at most one item; the other newly queued items follow as running
-            // downloads finish.
-            if (scheduled.Count > 0)
+            // One call starts at most one item, so there is one call per newly queued item; those
+            // that find no free slot follow as running downloads finish.
+            foreach (var _ in scheduled)
                 TryStartNext();
     }
 
@@ -236,14 +236,19 @@ public class DownloadManager : IDisposable
     {
         DownloadItem? next;
         lock (_downloadsGate)
-            next = Downloads.FirstOrDefault(d => d.Status == DownloadStatus.Queued);
-        if (next == null)
-            return;
+        {
+            // The pick, the slot and the item's token source are taken under one lock, so two
+            // callers never start the same still-Queued item.
+            next = Downloads.FirstOrDefault(d => d.Status == DownloadStatus.Queued && !_activeTokens.ContainsKey(d.Id));
+            if (next == null)
+                return;
 
-        // Non-blocking: with every slot taken the item stays Queued and is picked up when a
-        // running download finishes.
-        if (!_slotSemaphore.Wait(0))
-            return;
+            // Non-blocking: with every slot taken the item stays Queued and is picked up when a
+            // running download finishes.
+            if (!_slotSemaphore.Wait(0))
+                return;
+            _activeTokens[next.Id] = new CancellationTokenSource();
+        }
 
         // Fire-and-forget; the semaphore is released in RunDownloadAsync's
         // finally block once the download completes/errors/cancels.
@@ -256,8 +261,7 @@ public class DownloadManager : IDisposable
     /// </summary>
     private async Task RunDownloadAsync(DownloadItem item)
     {
-        var cts = new CancellationTokenSource();
-        _activeTokens[item.Id] = cts;
+        var cts = _activeTokens[item.Id];
 
         // The progress callback passed here does nothing; the shared Throttle caps this download
         // together with all others.

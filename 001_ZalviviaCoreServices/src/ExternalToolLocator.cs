@@ -265,10 +265,10 @@ public static class ExternalToolLocator
         {
             Path.Combine(AppContext.BaseDirectory, "install-tools.ps1")
         };
-        // Searches the base directory and up to five of its parents, checking each one directly
-        // and in a Setup subfolder. The first existing path in that order wins.
+        // Searches the base directory only, directly and in a Setup subfolder; its parents are not
+        // searched, since another user may write there. The first existing path in that order wins.
         var dir  = new DirectoryInfo(AppContext.BaseDirectory);
-        for (int i = 0; i < 6 && dir != null; i++, dir = dir.Parent)
+        for (int i = 0; i < 1 && dir != null; i++, dir = dir.Parent)
         {
             candidates.Add(Path.Combine(dir.FullName, "install-tools.ps1"));
             candidates.Add(Path.Combine(dir.FullName, "Setup", "install-tools.ps1"));

@@ -849,7 +849,7 @@ public class YoutubeDownloadService
     /// </summary>
     private static bool IsSoftSubtitleFailure(string text, out string info)
     {
-        if (text.Contains("429", StringComparison.OrdinalIgnoreCase)
+        if (text.Contains("HTTP Error 429", StringComparison.OrdinalIgnoreCase)
             || text.Contains("Too Many Requests", StringComparison.OrdinalIgnoreCase))
         {
             info = "Altyazı YouTube tarafından geçici olarak sınırlandı (HTTP 429). Daha sonra tekrar deneyebilirsiniz.";
@@ -1152,6 +1152,9 @@ public class YoutubeDownloadService
                     Logger.Warn("YoutubeDownload", candidate.Item1 + " başlatılamadı; sonraki encoder denenecek.");
                     continue;
                 }
+                // A cancel kills FFmpeg and waits briefly for it, so it stops writing and lets go of
+                // the temp file before the cancel path deletes it.
+                using var killOnCancel = token.Register(() => { try { encoder.Kill(entireProcessTree: true); encoder.WaitForExit(3000); } catch { } });
 
                 // Stderr is read in parallel while stdout is consumed line by line, so neither
                 // pipe can fill up and stall FFmpeg.
@@ -1289,7 +1292,7 @@ public class YoutubeDownloadService
         var args = new List<string>
         {
             "--ignore-config",
-            "--no-warnings", "--skip-download", "--write-subs", "--write-auto-subs",
+            "--no-warnings", "--skip-download", "--no-playlist", "--write-subs", "--write-auto-subs",
             "--sub-langs", string.IsNullOrWhiteSpace(_item.SubtitleLangs) ? "tr,en" : _item.SubtitleLangs,
             "--convert-subs", "srt", "--sleep-subtitles", "1",
             "--restrict-filenames", "-o", "%(title).150s.%(ext)s"
@@ -1322,6 +1325,8 @@ public class YoutubeDownloadService
                 _item.InfoMessage = "Video indirildi; altyazı işlemi başlatılamadı.";
                 return;
             }
+            // A cancel kills the subtitle run, so it does not outlive the canceled item.
+            using var killOnCancel = token.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
 
             // Both streams are read concurrently while waiting, so a full pipe cannot block the
             // process.
@@ -1345,7 +1350,7 @@ public class YoutubeDownloadService
             {
                 // Failure notes are chosen in order: rate limit, missing language, then the ERROR
                 // lines or a generic text.
-                if (output.Contains("429", StringComparison.OrdinalIgnoreCase)
+                if (output.Contains("HTTP Error 429", StringComparison.OrdinalIgnoreCase)
                     || output.Contains("Too Many Requests", StringComparison.OrdinalIgnoreCase))
                 {
                     _item.InfoMessage = "Video indirildi. Altyazı YouTube tarafından geçici olarak sınırlandı (HTTP 429); video etkilenmedi.";

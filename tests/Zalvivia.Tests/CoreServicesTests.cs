@@ -21,6 +21,11 @@ public class CoreServicesTests
         clock.Restart();
         await throttle.ThrottleAsync(10_000_000, default);
         Assert.True(clock.Elapsed < TimeSpan.FromSeconds(1));
+
+        // A read larger than one second's worth still passes once the bucket is full.
+        throttle.LimitBytesPerSecond = 1_000;
+        using var stall = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        await throttle.ThrottleAsync(4_096, stall.Token);
     }
 
     [Fact]

@@ -77,6 +77,27 @@ public class DownloadTests
     }
 
     [Fact]
+    public async Task ConcurrentResumes_StartTheItemOnce()
+    {
+        var release = new TaskCompletionSource();
+        using var server = new LocalServer(async c => { await release.Task; await LocalServer.ServeAsync(c, Data); });
+        using var manager = NewManager();
+        var completed = CompletionOf(manager);
+        var item = manager.AddDownload(server.BaseUrl + "once.bin", TestEnvironment.NewFolder(), segmentCount: 1,
+            scheduledStartTime: DateTime.Now.AddDays(1));
+
+        using var together = new Barrier(4);
+        var threads = Enumerable.Range(0, 4).Select(_ => new Thread(() => { together.SignalAndWait(); manager.Resume(item); })).ToList();
+        threads.ForEach(t => t.Start());
+        threads.ForEach(t => t.Join());
+        await Task.Delay(500);
+
+        Assert.Equal(1, server.RequestCount);
+        release.SetResult();
+        Assert.Same(item, await completed.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
     public async Task CancelAndRemove_DeleteThePartFileAndTheItem()
     {
         using var server = new LocalServer(c => LocalServer.ServeAsync(c, Data));

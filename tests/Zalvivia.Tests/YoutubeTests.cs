@@ -5,45 +5,95 @@ namespace Zalvivia.Tests;
 
 public class YoutubeTests
 {
-    [Fact]
-    public async Task VideoDownload_RetriesATransientFailureWithAnotherClient_ThenReportsTheFinalError()
+    /// <summary>
+    /// Puts throwaway tool scripts first on PATH while the body runs, each beside an empty .exe of
+    /// its name, which is what the locator looks for on PATH.
+    /// </summary>
+    private static async Task WithTools(Func<string, Task> body, params (string Name, string Script)[] scripts)
     {
-        // A throwaway yt-dlp on PATH that logs its arguments, fails once with a transient error
-        // and then as a private video.
-        var tools = TestEnvironment.NewFolder();
-        var script = Path.Combine(tools, "yt-dlp");
-        File.WriteAllText(script, """
-            #!/bin/sh
-            printf '%s\n' "$*" >> "$0.calls"
-            if [ "$(wc -l < "$0.calls")" -eq 1 ]; then echo 'ERROR: HTTP Error 403: Forbidden' >&2
-            else echo 'ERROR: [youtube] abc: Private video' >&2; fi
-            exit 1
-            """.Replace("\r", ""));
         if (OperatingSystem.IsWindows()) return;
-        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var tools = TestEnvironment.NewFolder();
+        foreach (var (name, script) in scripts)
+        {
+            var file = Path.Combine(tools, name);
+            File.WriteAllText(file, "#!/bin/sh\n" + script.Replace("\r", ""));
+            File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            File.WriteAllText(file + ".exe", "");
+        }
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + path);
-        try
-        {
-            var manager = new YoutubeDownloadManager();
-            var completed = false;
-            manager.DownloadCompleted += _ => completed = true;
-            var folder = TestEnvironment.NewFolder();
-
-            var item = manager.AddDownload("https://www.youtube.com/watch?v=abc", folder, YoutubeQuality.P720, "My: clip", false, null, false);
-            await TestEnvironment.WaitUntil(() => item.Status == DownloadStatus.Error, 30);
-
-            Assert.Equal("Bu video özel; yalnızca sahibinin izin verdiği hesaplar açabilir.", item.ErrorMessage);
-            Assert.False(completed);
-            Assert.Equal(Path.Combine(folder, "My_ clip"), item.OutputStem);
-            var calls = File.ReadAllLines(script + ".calls");
-            Assert.Equal(2, calls.Length);
-            Assert.DoesNotContain("player_client", calls[0]);
-            Assert.Contains("youtube:player_client=tv", calls[1]);
-            Assert.EndsWith("https://www.youtube.com/watch?v=abc", calls[1]);
-        }
+        try { await body(tools); }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
+
+    /// <summary>An ffprobe that describes a 10 s video in the given codec with AAC audio.</summary>
+    private static (string, string) Probe(string codec) => ("ffprobe", $$"""
+        case "$*" in
+        *json*) echo '{"format":{"duration":"10"},"streams":[{"codec_type":"video","codec_name":"{{codec}}","pix_fmt":"yuv420p"},{"codec_type":"audio","codec_name":"aac"}]}' ;;
+        *) printf 'video,1280,720\naudio\n' ;;
+        esac
+        """);
+
+    [Fact]
+    public Task VideoDownload_RetriesATransientFailureWithAnotherClient_ThenReportsTheFinalError() => WithTools(async tools =>
+    {
+        var manager = new YoutubeDownloadManager();
+        var completed = false;
+        manager.DownloadCompleted += _ => completed = true;
+        var folder = TestEnvironment.NewFolder();
+
+        var item = manager.AddDownload("https://www.youtube.com/watch?v=abc", folder, YoutubeQuality.P720, "My: clip", false, null, false);
+        await TestEnvironment.WaitUntil(() => item.Status == DownloadStatus.Error, 30);
+
+        Assert.Equal("Bu video özel; yalnızca sahibinin izin verdiği hesaplar açabilir.", item.ErrorMessage);
+        Assert.False(completed);
+        Assert.Equal(Path.Combine(folder, "My_ clip"), item.OutputStem);
+        var calls = File.ReadAllLines(Path.Combine(tools, "yt-dlp.calls"));
+        Assert.Equal(2, calls.Length);
+        Assert.DoesNotContain("player_client", calls[0]);
+        Assert.Contains("youtube:player_client=tv", calls[1]);
+        Assert.EndsWith("https://www.youtube.com/watch?v=abc", calls[1]);
+    },
+    // A yt-dlp that logs its arguments, fails once with a transient error and then as a private video.
+    ("yt-dlp", """
+        printf '%s\n' "$*" >> "$0.calls"
+        if [ "$(wc -l < "$0.calls")" -eq 1 ]; then echo 'ERROR: HTTP Error 403: Forbidden' >&2
+        else echo 'ERROR: [youtube] abc: Private video' >&2; fi
+        exit 1
+        """));
+
+    [Fact]
+    public Task VideoDownload_Completes_AndFetchesSubtitlesForThatVideoOnly() => WithTools(async tools =>
+    {
+        var manager = new YoutubeDownloadManager();
+        YoutubeDownloadItem? completed = null;
+        manager.DownloadCompleted += done => completed = done;
+        var folder = TestEnvironment.NewFolder();
+
+        var item = manager.AddDownload("https://www.youtube.com/watch?v=abc&list=PL1", folder, YoutubeQuality.P720, "clip", true, "en", false);
+        await TestEnvironment.WaitUntil(() => item.Status == DownloadStatus.Completed, 30);
+
+        Assert.Same(item, completed);
+        Assert.Equal(Path.Combine(folder, "clip.mp4"), item.FullPath);
+        Assert.Equal("Video ve mevcut altyazılar başarıyla indirildi.", item.InfoMessage);
+        var subtitleRun = File.ReadAllLines(Path.Combine(tools, "yt-dlp.calls"))[1].Split(' ');
+        Assert.Contains("--skip-download", subtitleRun);
+        Assert.Contains("--no-playlist", subtitleRun);
+    }, ("yt-dlp", "printf '%s\n' \"$*\" >> \"$0.calls\"\nprintf video > clip.mp4\n"), ("ffmpeg", "exit 1\n"), Probe("h264"));
+
+    [Fact]
+    public Task VideoDownload_CanceledDuringConversion_StopsFfmpeg() => WithTools(async tools =>
+    {
+        var manager = new YoutubeDownloadManager();
+        var pidFile = Path.Combine(tools, "ffmpeg.pid");
+        var item = manager.AddDownload("https://www.youtube.com/watch?v=abc", TestEnvironment.NewFolder(), YoutubeQuality.P720, "clip", false, null, false);
+        await TestEnvironment.WaitUntil(() => File.Exists(pidFile) && File.ReadAllText(pidFile).EndsWith('\n'), 30);
+
+        manager.Remove(item);
+
+        await TestEnvironment.WaitUntil(() => item.Status == DownloadStatus.Cancelled);
+        await TestEnvironment.WaitUntil(() => !Directory.Exists("/proc/" + File.ReadAllText(pidFile).Trim()), 5);
+    }, ("yt-dlp", "printf video > clip.mp4\n"), ("ffmpeg", "echo $$ > \"$0.pid\"\nexec sleep 30\n"), Probe("vp9"));
 
     private static List<string> ArgumentsFor(YoutubeDownloadItem item, int attempt = 0)
     {
