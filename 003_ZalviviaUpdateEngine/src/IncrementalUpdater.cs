@@ -201,9 +201,10 @@ public sealed class IncrementalUpdater
                     await CriticalFileVerifier.VerifyAsync(item.FullPath, item.File, authenticodeVerifier, token);
             }
             // Committed is written before the backup is deleted, so a crash after this leaves a
-            // journal RecoverAsync ignores.
+            // journal RecoverAsync ignores. A backup that cannot be fully deleted stays behind and
+            // does not undo the committed update.
             await WriteJournalAsync(journalPath, journal, true, token);
-            Directory.Delete(backup, true);
+            try { Directory.Delete(backup, true); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             return new ApplyResult(true, false, null);
         }
         catch (Exception ex)

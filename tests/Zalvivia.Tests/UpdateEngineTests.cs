@@ -122,17 +122,43 @@ public class UpdateEngineTests
         Assert.Equal("old app", File.ReadAllText(Path.Combine(root, "app.dll")));
     }
 
-    /// <summary>Downloads the release, then applies it with a failure injected before the removal.</summary>
-    private static async Task<(string Root, string Tx, ApplyResult Result)> FailedApply()
+    /// <summary>Downloads the release, lets prepare see the transaction folder, then applies it.</summary>
+    private static async Task<(string Root, string Tx, ApplyResult Result)> Apply(Func<PlanItem, bool>? failBefore, Action<string>? prepare = null)
     {
         var (root, manifest) = Release();
         var work = TestEnvironment.NewFolder();
         var plan = await UpdatePlan.CreateAsync(manifest, root);
         await new IncrementalUpdater(new HttpClient(Serving(manifest, "new app", "{}", "new updater")))
             .DownloadAsync(manifest, plan, Path.Combine(work, "staging"));
-        var result = await IncrementalUpdater.ApplyAsync(plan, root, Path.Combine(work, "staging"), Path.Combine(work, "tx"),
-            item => item.Action == PlanAction.Remove);
+        prepare?.Invoke(Path.Combine(work, "tx"));
+        var result = await IncrementalUpdater.ApplyAsync(plan, root, Path.Combine(work, "staging"), Path.Combine(work, "tx"), failBefore);
         return (root, Path.Combine(work, "tx"), result);
+    }
+
+    /// <summary>Applies the release with a failure injected before the removal.</summary>
+    private static Task<(string Root, string Tx, ApplyResult Result)> FailedApply() => Apply(item => item.Action == PlanAction.Remove);
+
+    [Fact]
+    public async Task Apply_KeepsTheCommittedUpdate_WhenTheBackupCannotBeDeleted()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        // An immutable file keeps the backup folder from being deleted, even for root.
+        var held = "";
+        void Chattr(string flag) => System.Diagnostics.Process.Start("chattr", [flag, held]).WaitForExit();
+        try
+        {
+            var (root, _, result) = await Apply(null, tx =>
+            {
+                held = Path.Combine(Directory.CreateDirectory(Path.Combine(tx, "backup")).FullName, "held.txt");
+                File.WriteAllText(held, "");
+                Chattr("+i");
+            });
+
+            Assert.Equal(new ApplyResult(true, false, null), result);
+            Assert.Equal("new app", File.ReadAllText(Path.Combine(root, "app.dll")));
+            Assert.False(File.Exists(Path.Combine(root, "old.txt")));
+        }
+        finally { Chattr("-i"); }
     }
 
     [Fact]
@@ -173,6 +199,8 @@ public class UpdateEngineTests
         Assert.True(await IncrementalUpdater.RecoverAsync(root, tx));
         Assert.Equal("original", File.ReadAllText(Path.Combine(root, "app.dll")));
         Assert.False(File.Exists(Path.Combine(root, "new.txt")));
+        Assert.False(await IncrementalUpdater.RecoverAsync(root, tx));
+        Assert.Equal("original", File.ReadAllText(Path.Combine(root, "app.dll")));
         Assert.False(await IncrementalUpdater.RecoverAsync(root, TestEnvironment.NewFolder()));
     }
 
