@@ -2,8 +2,9 @@
  * Owns the tray icon. Double-clicking it or using its context menu raises OpenRequested,
  * SettingsRequested or ExitRequested, and it shows balloon notifications for captured, completed
  * and failed downloads and for the still-running hint. The path from the latest completion balloon
- * is kept for the balloon-click handler, and the capture balloon clears it. Only the hint goes
- * through ShowBalloon and its own dismiss timer; the other balloons call the shell directly.
+ * is kept for the balloon-click handler, and the capture and failure balloons clear it. Only the
+ * hint goes through ShowBalloon and its own dismiss timer; the other balloons call the shell
+ * directly and stop that timer, so it cannot hide them.
  */
 using System;
 using System.IO;
@@ -95,6 +96,7 @@ public sealed class NotificationService : IDisposable
         // Storing fullPath makes a click on this balloon open its folder. With null, the text
         // omits the click hint and clicking does nothing.
         _pendingPathToOpen = fullPath;
+        _balloonDismissTimer?.Stop();
         _trayIcon.BalloonTipTitle = "İndirme Tamamlandı ✔";
         _trayIcon.BalloonTipText = fullPath == null
             ? $"\"{displayName}\" indirmesi tamamlandı."
@@ -107,6 +109,7 @@ public sealed class NotificationService : IDisposable
     {
         // Cleared so that clicking the capture balloon does not open an earlier completed file.
         _pendingPathToOpen = null;
+        _balloonDismissTimer?.Stop();
         _trayIcon.BalloonTipTitle = "Zalvivia — Yeni İndirme Yakalandı";
         _trayIcon.BalloonTipText = $"\"{displayName}\" listeye eklendi. Başlatmak için Zalvivia'yı açıp \"Yakalanan Linkler\"e bakın.";
         _trayIcon.BalloonTipIcon = ToolTipIcon.Info;
@@ -115,6 +118,9 @@ public sealed class NotificationService : IDisposable
 
     public void ShowDownloadFailed(string displayName, string? errorMessage)
     {
+        // Cleared so that clicking the failure balloon does not open an earlier completed file.
+        _pendingPathToOpen = null;
+        _balloonDismissTimer?.Stop();
         _trayIcon.BalloonTipTitle = "İndirme Başarısız ✖";
         _trayIcon.BalloonTipText = string.IsNullOrWhiteSpace(errorMessage)
             ? $"\"{displayName}\" indirilemedi."

@@ -47,9 +47,8 @@ public partial class DiagnosticsWindow : Window
     private async Task RunChecksAsync()
     {
         int ok = 0;
-        // ok starts at zero and gains at most one per check below, plus the unconditional
-        // increment just before the summary.
-        int total = 5;
+        // ok starts at zero and gains at most one per check below.
+        int total = 4;
 
         // Browser integration server
         if (_browserRunning)
@@ -129,9 +128,7 @@ public partial class DiagnosticsWindow : Window
             UpdateStatusText.Foreground = BadBrush;
         }
 
-        ok++;
-
-        // For example, if only the folder write fails, ok ends at 4 and the summary reads 4/5 in
+        // For example, if only the folder write fails, ok ends at 3 and the summary reads 3/4 in
         // the info colour.
         SummaryText.Text = ok == total
             ? $"✓ Zalvivia Doctor: Tüm temel kontroller temiz. Sistem hazır."

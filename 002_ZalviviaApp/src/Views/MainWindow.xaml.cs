@@ -322,8 +322,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Returns at once when no action is chosen. Only Downloading, Merging and Paused items in
-    /// either manager hold the action back; Queued items do not. The action is copied and the
+    /// Returns at once when no action is chosen. Queued, Connecting, Downloading, Merging, Paused
+    /// and Verifying items in either manager hold the action back; Scheduled items do not. The action is copied and the
     /// field and combo box are reset before the countdown opens. Setting SelectedIndex to 0 runs
     /// OnPostActionChanged, which also yields None.
     /// </summary>
@@ -334,10 +334,12 @@ public partial class MainWindow : Window
 
         var anyFileRunning = Manager.Downloads.Any(d => d.Status == DownloadStatus.Downloading
                                                         || d.Status == DownloadStatus.Merging
-                                                        || d.Status == DownloadStatus.Paused);
+                                                        || d.Status == DownloadStatus.Paused
+                                                        || d.Status is DownloadStatus.Queued or DownloadStatus.Connecting or DownloadStatus.Verifying);
         var anyYoutubeRunning = YoutubeManager.Downloads.Any(d => d.Status == DownloadStatus.Downloading
                                                                   || d.Status == DownloadStatus.Merging
-                                                                  || d.Status == DownloadStatus.Paused);
+                                                                  || d.Status == DownloadStatus.Paused
+                                                                  || d.Status is DownloadStatus.Queued or DownloadStatus.Connecting or DownloadStatus.Verifying);
         if (anyFileRunning || anyYoutubeRunning) return;
 
         var action = _postDownloadAction;
@@ -455,16 +457,17 @@ public partial class MainWindow : Window
             var raw = data.GetData(format);
             if (raw is string s) return s;
 
-            // Some sources hand back the text as a raw MemoryStream instead of a string:
-            // try UTF-16 first, then fall back to UTF-8.
+            // Some sources hand back the text as a raw MemoryStream instead of a string: the
+            // UTF-16 formats try UTF-16 first, and every format falls back to UTF-8.
             if (raw is System.IO.MemoryStream ms)
             {
                 var bytes = ms.ToArray();
                 // Trim('\0') strips the null terminators that clipboard buffers carry. An empty
                 // result, or one containing the replacement character U+FFFD, counts as a failed
-                // UTF-16 decode, and the bytes are decoded as UTF-8 instead.
+                // UTF-16 decode, and the bytes are decoded as UTF-8 instead, as are the single-byte
+                // formats such as Text and text/uri-list.
                 var utf16 = System.Text.Encoding.Unicode.GetString(bytes).Trim('\0');
-                if (utf16.Length > 0 && !utf16.Contains('\uFFFD')) return utf16;
+                if (format is "UnicodeText" or "UniformResourceLocatorW" && utf16.Length > 0 && !utf16.Contains('\uFFFD')) return utf16;
                 return System.Text.Encoding.UTF8.GetString(bytes).Trim('\0');
             }
 

@@ -120,10 +120,12 @@ public partial class MiniDownloadWindow : System.Windows.Window
 
     /// <summary>
     /// Shows a regular item without any foreground activation; RefreshView switches to the
-    /// completion panel only when the item's status is Completed. ItemsSource is left as it was.
+    /// completion panel only when the item's status is Completed. The YouTube selection is cleared
+    /// so RefreshView renders this item; ItemsSource is left as it was.
     /// </summary>
     public void ShowCompletedFor(DownloadItem item)
     {
+        _selectedYoutubeItem = null;
         _selectedItem = item;
         QueueList.SelectedItem = item;
         RefreshView();
@@ -225,11 +227,11 @@ public partial class MiniDownloadWindow : System.Windows.Window
 
     /// <summary>
     /// An item still in the collection stays selected even after it finishes; only a missing or
-    /// removed selection is replaced.
+    /// removed selection is replaced, and none is picked while a YouTube item is selected.
     /// </summary>
     private void OnDownloadsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
     {
-        if (_selectedItem is null || !_manager.Downloads.Contains(_selectedItem))
+        if (_selectedYoutubeItem is null && (_selectedItem is null || !_manager.Downloads.Contains(_selectedItem)))
         {
             // Pick the first non-terminal item, or the last one overall.
             _selectedItem = PickActiveItem();

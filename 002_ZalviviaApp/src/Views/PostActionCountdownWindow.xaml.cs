@@ -1,7 +1,7 @@
 /*
  * Warns before the chosen power action runs: a one-second timer counts down from 60, and at zero
- * it closes the window and executes the action, while Cancel stops the timer and closes without
- * running it.
+ * it closes the window and executes the action, while Cancel or closing the window stops the timer
+ * without running it.
  */
 using System;
 using Zalvivia.App.Services;
@@ -30,6 +30,7 @@ public partial class PostActionCountdownWindow : System.Windows.Window
         _timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _timer.Tick += OnTick;
         _timer.Start();
+        Closed += (_, _) => _timer.Stop();
     }
 
     private void OnTick(object? sender, EventArgs e)

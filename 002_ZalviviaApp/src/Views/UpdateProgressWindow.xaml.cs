@@ -100,7 +100,8 @@ public partial class UpdateProgressWindow : System.Windows.Window
             }
             else
             {
-                EtaText.Text = "Kalan süre: 0 sn";
+                // With no usable total the remaining time is unknown, not zero.
+                EtaText.Text = totalBytes is null or <= 0 ? "Kalan süre: —" : "Kalan süre: 0 sn";
             }
         }
         else
