@@ -323,9 +323,9 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Returns at once when no action is chosen. Queued, Connecting, Downloading, Merging, Paused
-    /// and Verifying items in either manager hold the action back; Scheduled items do not. The action is copied and the
-    /// field and combo box are reset before the countdown opens. Setting SelectedIndex to 0 runs
-    /// OnPostActionChanged, which also yields None.
+    /// and Verifying items in either manager hold the action back; Scheduled items do not. The
+    /// action is copied and the field and combo box are reset before the countdown opens. Setting
+    /// SelectedIndex to 0 runs OnPostActionChanged, which also yields None.
     /// </summary>
     private void CheckAllDownloadsFinished()
     {
