@@ -66,17 +66,17 @@ public static class IntegrityVerifier
         if (resp.Headers.TryGetValues("Digest", out var digests) ||
             (resp.Content?.Headers?.TryGetValues("Digest", out digests) ?? false))
         {
-            foreach (var dv in digests)
+            foreach (var digest in digests)
             {
                 // A Digest value may list several algorithm=Base64 pairs. Only sha-256 is used,
                 // and the first one that decodes wins; a 44-character Base64 value gives 64 hex
                 // digits.
-                foreach (var version in dv.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+                foreach (var pair in digest.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var eq = version.IndexOf('=');
+                    var eq = pair.IndexOf('=');
                     if (eq < 0) continue;
-                    var algo = version[..eq].Trim();
-                    var val = version[(eq + 1)..].Trim();
+                    var algo = pair[..eq].Trim();
+                    var val = pair[(eq + 1)..].Trim();
                     if (algo.Equals("sha-256", StringComparison.OrdinalIgnoreCase))
                     {
                         var hex = TryBase64ToHex(val);

@@ -744,7 +744,7 @@ public class YoutubeDownloadService
                 args.Add("--audio-format");
                 args.Add("mp3");
             }
-            AppendSubtitleAndThumbnailFlags(args, isAudioOnly);
+            AppendThumbnailFlags(args, isAudioOnly);
         }
         else if (_item.Quality == YoutubeQuality.AudioOnlyMp3)
         {
@@ -753,13 +753,13 @@ public class YoutubeDownloadService
             args.Add("--extract-audio");
             args.Add("--audio-format");
             args.Add("mp3");
-            AppendSubtitleAndThumbnailFlags(args, true);
+            AppendThumbnailFlags(args, true);
         }
         else
         {
             args.Add("-f");
             args.Add(FormatStringFor(_item.Quality));
-            AppendSubtitleAndThumbnailFlags(args, false);
+            AppendThumbnailFlags(args, false);
         }
 
         args.Add(_item.Url);
@@ -824,7 +824,7 @@ public class YoutubeDownloadService
     /// Only thumbnail flags are added here, and only when SaveThumbnail is on; subtitle flags are
     /// set in BuildArguments and DownloadOptionalSubtitlesAsync.
     /// </summary>
-    private void AppendSubtitleAndThumbnailFlags(List<string> args, bool isAudioOnly)
+    private void AppendThumbnailFlags(List<string> args, bool isAudioOnly)
     {
         if (!_item.SaveThumbnail)
             return;
@@ -1135,15 +1135,15 @@ public class YoutubeDownloadService
                 // -y allows overwriting the temp file, -progress pipe:1 with -nostats sends
                 // key=value progress to stdout, and the maps take the first video stream plus
                 // every audio stream if any, keeping the source metadata.
-                foreach (var token2 in new[] { "-y", "-i", currentPath, "-progress", "pipe:1", "-nostats",
+                foreach (var arg in new[] { "-y", "-i", currentPath, "-progress", "pipe:1", "-nostats",
                                                "-map", "0:v:0", "-map", "0:a?", "-map_metadata", "0" })
-                    encodePsi.ArgumentList.Add(token2);
+                    encodePsi.ArgumentList.Add(arg);
                 foreach (var enc in candidate.Item2)
                     encodePsi.ArgumentList.Add(enc);
                 // Settings shared by all encoders: yuv420p, AAC at 192k, and +faststart, which
                 // places the MP4 index at the start of the file.
-                foreach (var token2 in new[] { "-pix_fmt", "yuv420p", "-c:a", "aac", "-b:a", "192k", "-movflags", "+faststart", tempPath })
-                    encodePsi.ArgumentList.Add(token2);
+                foreach (var arg in new[] { "-pix_fmt", "yuv420p", "-c:a", "aac", "-b:a", "192k", "-movflags", "+faststart", tempPath })
+                    encodePsi.ArgumentList.Add(arg);
 
                 using var encoder = Process.Start(encodePsi);
                 if (encoder == null)
@@ -1183,8 +1183,7 @@ public class YoutubeDownloadService
                 }
 
                 await encoder.WaitForExitAsync(token);
-                var encoderErrTask = await stderrTask;
-                lastStderr = encoderErrTask;
+                lastStderr = await stderrTask;
 
                 // Success needs exit code 0 and a non-empty temp file; otherwise the next encoder
                 // is tried, and the last stderr is kept for the final message.
@@ -1856,7 +1855,7 @@ public class YoutubeDownloadService
             .Where(l => l.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase))
             .ToList();
         if (errorLines.Count > 0) return string.Join(" | ", errorLines);
-        return string.IsNullOrWhiteSpace(stderr) == false ? stderr.Trim() : "Bilinmeyen bir hata oluştu (yt-dlp).";
+        return !string.IsNullOrWhiteSpace(stderr) ? stderr.Trim() : "Bilinmeyen bir hata oluştu (yt-dlp).";
     }
 
     /// <summary>

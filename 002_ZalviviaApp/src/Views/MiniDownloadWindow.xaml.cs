@@ -385,16 +385,16 @@ public partial class MiniDownloadWindow : System.Windows.Window
         // the only visual clue that Zalvivia really continues rather than restarting.
         var completedCount = 0;
         var activeCount = 0;
-        foreach (var item2 in segmentSource)
+        foreach (var downloadSegment in segmentSource)
         {
             // Done when the info text starts with "Tamamlandı" or the segment has a known total
             // and its downloaded bytes reach it.
-            var done = item2.InfoText.StartsWith("Tamamlandı", StringComparison.OrdinalIgnoreCase)
-                || (item2.TotalBytes > 0 && item2.DownloadedBytes >= item2.TotalBytes);
+            var done = downloadSegment.InfoText.StartsWith("Tamamlandı", StringComparison.OrdinalIgnoreCase)
+                || (downloadSegment.TotalBytes > 0 && downloadSegment.DownloadedBytes >= downloadSegment.TotalBytes);
             // Active only when not done and the info text reports receiving data or connecting;
             // anything else counts as waiting.
-            var active = !done && (item2.InfoText.Contains("Veri alınıyor", StringComparison.OrdinalIgnoreCase)
-                || item2.InfoText.Contains("Bağlanıyor", StringComparison.OrdinalIgnoreCase));
+            var active = !done && (downloadSegment.InfoText.Contains("Veri alınıyor", StringComparison.OrdinalIgnoreCase)
+                || downloadSegment.InfoText.Contains("Bağlanıyor", StringComparison.OrdinalIgnoreCase));
             if (done)
             {
                 completedCount++;
@@ -412,12 +412,12 @@ public partial class MiniDownloadWindow : System.Windows.Window
                 CornerRadius = new CornerRadius(2),
                 Background = new MediaSolidColorBrush((MediaColor)MediaColorConverter.ConvertFromString(
                     done ? "#2FAE60" : active ? "#67C985" : "#D8DBE3")),
-                ToolTip = $"Parça {item2.DisplayIndex}: {item2.DownloadedText} — {item2.InfoText}"
+                ToolTip = $"Parça {downloadSegment.DisplayIndex}: {downloadSegment.DownloadedText} — {downloadSegment.InfoText}"
             };
 
             // A partly filled, unfinished segment is drawn as two star columns instead. Example:
             // Percent 30 gives 30* and 70*, so green fills 30% of the cell and grey the rest.
-            if (!done && item2.Percent > 0)
+            if (!done && downloadSegment.Percent > 0)
             {
                 var container = new System.Windows.Controls.Grid
                 {
@@ -426,11 +426,11 @@ public partial class MiniDownloadWindow : System.Windows.Window
                 };
                 container.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition
                 {
-                    Width = new System.Windows.GridLength(item2.Percent, System.Windows.GridUnitType.Star)
+                    Width = new System.Windows.GridLength(downloadSegment.Percent, System.Windows.GridUnitType.Star)
                 });
                 container.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition
                 {
-                    Width = new System.Windows.GridLength(100 - item2.Percent, System.Windows.GridUnitType.Star)
+                    Width = new System.Windows.GridLength(100 - downloadSegment.Percent, System.Windows.GridUnitType.Star)
                 });
 
                 container.Children.Add(new System.Windows.Controls.Border
