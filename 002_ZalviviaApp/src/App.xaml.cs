@@ -11,7 +11,7 @@ namespace Zalvivia.App;
 
 public partial class App : Application
 {
-    private const string Version = "2.0.4";
+    internal const string Version = "2.0.4";
 
     private async void OnStartup(object sender, StartupEventArgs e)
     {

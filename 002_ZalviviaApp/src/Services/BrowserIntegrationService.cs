@@ -14,7 +14,7 @@ namespace Zalvivia.App.Services;
 
 public sealed class BrowserIntegrationService : IDisposable
 {
-    private const int FirstPort = 19420;
+    internal const int FirstPort = 19420;
     private const int PortCount = 10;
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 

@@ -107,7 +107,7 @@ public partial class DiagnosticsWindow : Window
             // If no response arrives within eight seconds, the request throws and the catch below
             // reports the server as unreachable.
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-            using var resp = await http.GetAsync($"https://updates.example/update.json");
+            using var resp = await http.GetAsync("https://updates.example/update.json");
             // A server that answers with a status such as 404 still counts as a failure, and that
             // code is shown.
             if (resp.IsSuccessStatusCode)
@@ -131,7 +131,7 @@ public partial class DiagnosticsWindow : Window
         // For example, if only the folder write fails, ok ends at 3 and the summary reads 3/4 in
         // the info colour.
         SummaryText.Text = ok == total
-            ? $"✓ Zalvivia Doctor: Tüm temel kontroller temiz. Sistem hazır."
+            ? "✓ Zalvivia Doctor: Tüm temel kontroller temiz. Sistem hazır."
             : $"Zalvivia Doctor: {ok}/{total} ana kontrol başarılı. Kırmızı satırları düzeltmek faydalı olur.";
         SummaryText.Foreground = ok == total ? OkBrush : InfoBrush;
     }

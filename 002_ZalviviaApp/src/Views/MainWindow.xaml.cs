@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         // port, the service's last error detail and the range of ports it tried.
         if (!_browserIntegration.IsRunning)
         {
-            var portHolder = BrowserIntegrationService.TryFindProcessHoldingPort(19420);
+            var portHolder = BrowserIntegrationService.TryFindProcessHoldingPort(BrowserIntegrationService.FirstPort);
             var holderNote = portHolder != null
                 ? $"\n\n19420 numaralı portu şu an TUTAN süreç: {portHolder}"
                 : "\n\nDenenen portların hiçbirini tutan bir süreç tespit edilemedi — bu, portların Windows tarafından \"dinamik port\" olarak dışlanmış olabileceğini gösterir (Hyper-V/WSL2/Docker Desktop kaynaklı, Zalvivia ile ilgisi yoktur).";
@@ -210,9 +210,9 @@ public partial class MainWindow : Window
             }
         }
 
-        // Converts the KB/s setting to bytes per second, so 512 becomes 524,288. The cast to long
-        // comes before the multiplication, so large settings cannot overflow int arithmetic.
-        Manager.Throttle.LimitBytesPerSecond = (long)AppSettings.Current.MaxDownloadSpeedKBps * 1024L;
+        // Converts the KB/s setting to bytes per second, so 512 becomes 524,288. The long factor
+        // makes the multiplication long, so large settings cannot overflow int arithmetic.
+        Manager.Throttle.LimitBytesPerSecond = AppSettings.Current.MaxDownloadSpeedKBps * 1024L;
         // Pushes the stored proxy and fragment settings into the shared settings objects before
         // any download is added from this window.
         SyncProxySettings();
@@ -881,7 +881,7 @@ public partial class MainWindow : Window
         try
         {
             new DiagnosticsWindow(
-                "2.0.4",
+                App.Version,
                 _browserIntegration.IsRunning,
                 _browserIntegration.ActivePort) { Owner = this }.ShowDialog();
         }

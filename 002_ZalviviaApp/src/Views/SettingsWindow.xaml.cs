@@ -175,7 +175,7 @@ public partial class SettingsWindow : System.Windows.Window
 
         // KB/s becomes bytes/s as a long so large limits don't overflow int: 500 becomes 512000,
         // and 0 stays 0.
-        _throttle.LimitBytesPerSecond = (long)speedLimit * 1024L;
+        _throttle.LimitBytesPerSecond = speedLimit * 1024L;
         // Called after the proxy fields are assigned and saved, so anything it reads from
         // AppSettings.Current already holds the new values.
         MainWindow.SyncProxySettings();
@@ -200,7 +200,7 @@ public partial class SettingsWindow : System.Windows.Window
         {
             // A true result makes this handler shut the application down; the check time is
             // recorded only when the call returns without throwing.
-            var updated = await UpdateService.CheckAndOfferUpdateAsync(this, "2.0.4", default, true);
+            var updated = await UpdateService.CheckAndOfferUpdateAsync(this, App.Version, default, true);
             AppSettings.Current.LastAppUpdateCheckUtc = DateTime.UtcNow;
             AppSettings.Save();
             if (updated)
