@@ -1157,12 +1157,13 @@ public class YoutubeDownloadService
                 using var killOnCancel = token.Register(() => { try { encoder.Kill(entireProcessTree: true); encoder.WaitForExit(3000); } catch { } });
 
                 // Stderr is read in parallel while stdout is consumed line by line, so neither
-                // pipe can fill up and stall FFmpeg.
+                // pipe can fill up and stall FFmpeg. The stdout read ends only when FFmpeg closes
+                // it; a cancel that ended it early could drop the kill above before it ran.
                 var stderrTask = encoder.StandardError.ReadToEndAsync(token);
 
                 while (true)
                 {
-                    var encoderLine = await encoder.StandardOutput.ReadLineAsync(token);
+                    var encoderLine = await encoder.StandardOutput.ReadLineAsync();
                     if (encoderLine == null) break;
                     // Without a known duration the lines are still drained, but no percentage is
                     // computed.
@@ -1331,7 +1332,10 @@ public class YoutubeDownloadService
             // process.
             var stdoutTask = proc.StandardOutput.ReadToEndAsync(token);
             var stderrTask = proc.StandardError.ReadToEndAsync(token);
-            await proc.WaitForExitAsync(token);
+            // The wait ends when the process exits, so a cancel cannot drop the kill before it
+            // runs; the cancel is then rethrown here.
+            await proc.WaitForExitAsync();
+            token.ThrowIfCancellationRequested();
             var stdout = await stdoutTask;
             var stderr = await stderrTask;
             var output = (stdout + "\n" + stderr).Trim();
