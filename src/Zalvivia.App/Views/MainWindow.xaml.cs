@@ -305,6 +305,13 @@ public partial class MainWindow : Window
         status == DownloadStatus.Completed || status == DownloadStatus.Error || status == DownloadStatus.Cancelled;
 
     /// <summary>
+    /// Statuses of a download still in progress, which keep the post-download action waiting.
+    /// </summary>
+    private static bool HoldsPostAction(DownloadStatus status) =>
+        status is DownloadStatus.Queued or DownloadStatus.Connecting or DownloadStatus.Downloading
+            or DownloadStatus.Merging or DownloadStatus.Paused or DownloadStatus.Verifying;
+
+    /// <summary>
     /// The index order must match the ComboBoxItem order in the XAML: 0 none, 1 sleep, 2 hibernate,
     /// 3 shutdown, 4 restart, 5 close app. Any other index maps to None.
     /// </summary>
@@ -332,14 +339,8 @@ public partial class MainWindow : Window
         if (_postDownloadAction == PostDownloadAction.None)
             return;
 
-        var anyFileRunning = Manager.Downloads.Any(d => d.Status == DownloadStatus.Downloading
-                                                        || d.Status == DownloadStatus.Merging
-                                                        || d.Status == DownloadStatus.Paused
-                                                        || d.Status is DownloadStatus.Queued or DownloadStatus.Connecting or DownloadStatus.Verifying);
-        var anyYoutubeRunning = YoutubeManager.Downloads.Any(d => d.Status == DownloadStatus.Downloading
-                                                                  || d.Status == DownloadStatus.Merging
-                                                                  || d.Status == DownloadStatus.Paused
-                                                                  || d.Status is DownloadStatus.Queued or DownloadStatus.Connecting or DownloadStatus.Verifying);
+        var anyFileRunning = Manager.Downloads.Any(d => HoldsPostAction(d.Status));
+        var anyYoutubeRunning = YoutubeManager.Downloads.Any(d => HoldsPostAction(d.Status));
         if (anyFileRunning || anyYoutubeRunning) return;
 
         var action = _postDownloadAction;

@@ -261,18 +261,13 @@ public static class ExternalToolLocator
 
     private static string? FindInstallToolsScript()
     {
-        var candidates = new List<string>
-        {
-            Path.Combine(AppContext.BaseDirectory, "install-tools.ps1")
-        };
         // Searches the base directory only, directly and in a Setup subfolder; its parents are not
         // searched, since another user may write there. The first existing path in that order wins.
-        var dir  = new DirectoryInfo(AppContext.BaseDirectory);
-        for (int i = 0; i < 1 && dir != null; i++, dir = dir.Parent)
+        var candidates = new List<string>
         {
-            candidates.Add(Path.Combine(dir.FullName, "install-tools.ps1"));
-            candidates.Add(Path.Combine(dir.FullName, "Setup", "install-tools.ps1"));
-        }
+            Path.Combine(AppContext.BaseDirectory, "install-tools.ps1"),
+            Path.Combine(AppContext.BaseDirectory, "Setup", "install-tools.ps1")
+        };
         return candidates.FirstOrDefault(File.Exists);
     }
 
